@@ -445,7 +445,10 @@ namespace RouterControl
             if (null != req)
             {
                 Response resp = new Response(stream);
-                
+                XmlDocument doc = resp.getDoc();
+                UpdateOutput(string.Format("\nResult: {0}", resp.Result));
+                if (null != doc)
+                    UpdateOutput(doc.OuterXml);
             }
         }
 

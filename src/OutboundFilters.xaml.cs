@@ -44,6 +44,10 @@ namespace RouterControl
 
         private string m_Results = string.Empty;
 
+        private Int16 m_FilterCount;
+
+        private FilterData m_EditFilter;
+
         /// <summary>
         /// Each rule takes five consecutive "Var" nodes in the reply: used, enabled, protocol,
         /// start port, end port. Rule 2 starts at node 10.
@@ -165,6 +169,7 @@ namespace RouterControl
                 // Reply nodes come in the order requested: filterCount, filtersEnabled,
                 // filtersAction.
                 Int16 variableCount = Int16.Parse(nodes[0].InnerText);
+                m_FilterCount = variableCount;
 
                 GlobalEnabled = Boolean.Parse(nodes[1].InnerText);
                 GlobalAction = Int16.Parse(nodes[2].InnerText);
@@ -239,8 +244,7 @@ namespace RouterControl
         {
 
             StringBuilder b = new StringBuilder();
-            // Set only by the Checked event and the default action combo, so unticking filtering
-            // alone does not mark the globals as changed.
+            // Set by ticking or unticking filtering and by the default action combo.
             if (globalChanged)
             {
                 b.AppendFormat("<var name=\"filtersEnabled\">{0}</var>\n", globalEnabled);
@@ -272,6 +276,7 @@ namespace RouterControl
             AddButton.Content = "Save";
 
             FilterData q = (sender as FrameworkElement).DataContext as FilterData;
+            m_EditFilter = q;
 
             EnabledCB.IsChecked = q.Enabled;
 
@@ -323,25 +328,24 @@ namespace RouterControl
 
             if (AddButton.Content.ToString() == "Save")
             {
-                // The list's SelectedIndex is used directly as an index into m_FilterCollection;
-                // the two only line up while the shown rows and the full list are in the same
-                // order.
-                FilterData myFilter = m_FilterCollection[FilterBox.SelectedIndex];
-                m_FilterCollection[FilterBox.SelectedIndex].Enabled = EnabledCB.IsChecked.Value;
-                m_FilterCollection[FilterBox.SelectedIndex].Protocol = Int16.Parse((Protocol.SelectedItem as ComboBoxItem).Tag.ToString());
-                m_FilterCollection[FilterBox.SelectedIndex].PortStart = Int16.Parse(StartPort.Text);
-                m_FilterCollection[FilterBox.SelectedIndex].PortEnd = Int16.Parse(EndPort.Text);
+                // The rule whose Edit button was pressed.
+                FilterData myFilter = m_EditFilter;
+                myFilter.Enabled = EnabledCB.IsChecked.Value;
+                myFilter.Protocol = Int16.Parse((Protocol.SelectedItem as ComboBoxItem).Tag.ToString());
+                myFilter.PortStart = Int16.Parse(StartPort.Text);
+                myFilter.PortEnd = Int16.Parse(EndPort.Text);
                 // Clearing resets the button to "Add", so Changed is set last, after the fields
                 // are copied.
                 ClearButton_Click(sender, e);
-                m_FilterCollection[FilterBox.SelectedIndex].Changed = true;
+                myFilter.Changed = true;
             }
             else
             {
-                // Each new rule takes the slot one below the first entry's Index, and is inserted
-                // at the front, so the next add goes lower again. With a first Index of 3, new
-                // rules get 2, 1, then 0; after that the table is reported full.
-                Int16 newInx = (Int16)(m_FilterCollection[0].Index - 1);
+                // Each new rule takes the slot one below the first entry's Index (the highest slot,
+                // filterCount - 1, when there is none), and is inserted at the front, so the next
+                // add goes lower again. With a first Index of 3, new rules get 2, 1, then 0; after
+                // that the table is reported full.
+                Int16 newInx = (Int16)((0 == m_FilterCollection.Count ? m_FilterCount : m_FilterCollection[0].Index) - 1);
                 if (newInx < 0)
                 {
                     System.Windows.MessageBox.Show("Table is full");
