@@ -192,13 +192,24 @@ namespace RouterControl
                         }
 
                         Thread.Sleep(500);  
-                    } while (current != ConnectionStatus.Connected);
+                    } while (ConnectionStatus.Conncecting == current || ConnectionStatus.Reestablishing == current);
+
+                    if (ConnectionStatus.Connected != current)
+                    {
+                        UpdateOutput(string.Format("\nDial Failed. Modem state: {0}", current));
+                        return;
+                    }
 
                     UpdateOutput("\nModem connected");
             }
             catch (Exception ex)
             {
                 UpdateOutput("\nFailed to connect. Error:" + ex.Message);
+            }
+            finally
+            {
+                //the request list is enabled while connected
+                dispatcher.Invoke(new Action(() => SendButton.IsEnabled = RequestSelect.IsEnabled));
             }
         }
         private void Hangup(object threadContext)
@@ -289,13 +300,24 @@ namespace RouterControl
                         return;
                     }
                     Thread.Sleep(500);
-                } while (current != ConnectionStatus.Idle);
+                } while (ConnectionStatus.Disconneting == current);
+
+                if (ConnectionStatus.Idle != current)
+                {
+                    UpdateOutput(string.Format("\nHangup Failed. Modem state: {0}", current));
+                    return;
+                }
 
                 UpdateOutput("\nModem disconnected");            
             }
             catch (Exception ex)
             {
                 UpdateOutput("\nFailed to disconnect. Error:" + ex.Message);
+            }
+            finally
+            {
+                //the request list is enabled while connected
+                dispatcher.Invoke(new Action(() => SendButton.IsEnabled = RequestSelect.IsEnabled));
             }
        }
 
@@ -309,6 +331,9 @@ namespace RouterControl
                 {
                     b.Content = Enum.GetName(typeof(ConnectState), ConnectState.Cancel);
                     UpdateOutput("Connecting...");
+
+                    if (null != m_client)
+                        m_client.Close();
 
                     m_client = new TcpClient();
                     string ipString = string.Format("{0}.{1}.{2}.{3}", ipAddr_octet_1.Text, ipAddr_octet_2.Text, ipAddr_octet_3.Text, ipAddr_octet_4.Text);
@@ -359,96 +384,107 @@ namespace RouterControl
                 return;
             }
 
-            string s = RequestSelect.SelectedItem.ToString();
-            Requests option = (Requests)Enum.Parse(typeof(Requests), s);
-            Request req = null;
-            NetworkStream stream = m_client.GetStream();
-
-            switch (option)
+            try
             {
-                case Requests.Authenticate:
-                    Athenticate dlgAuth = new Athenticate(stream);
-                    if (dlgAuth.ShowDialog() == true)
-                        UpdateOutput("Authentication succeeded");
-                    else
-                        UpdateOutput("Authentication failed");
-                    break;
+                string s = RequestSelect.SelectedItem.ToString();
+                Requests option = (Requests)Enum.Parse(typeof(Requests), s);
+                Request req = null;
+                NetworkStream stream = m_client.GetStream();
 
-                case Requests.Dial:
-                    ThreadPool.QueueUserWorkItem(Dial, stream);
-                    break;
+                switch (option)
+                {
+                    case Requests.Authenticate:
+                        Athenticate dlgAuth = new Athenticate(stream);
+                        if (dlgAuth.ShowDialog() == true)
+                            UpdateOutput("Authentication succeeded");
+                        else
+                            UpdateOutput("Authentication failed");
+                        break;
 
-                case Requests.Hangup:
-                    ThreadPool.QueueUserWorkItem(Hangup, stream);
-                    break;                    
+                    case Requests.Dial:
+                        //the worker polls over the same stream, so no other request may be sent until it ends
+                        SendButton.IsEnabled = false;
+                        ThreadPool.QueueUserWorkItem(Dial, stream);
+                        break;
+
+                    case Requests.Hangup:
+                        SendButton.IsEnabled = false;
+                        ThreadPool.QueueUserWorkItem(Hangup, stream);
+                        break;                    
                
-                case Requests.KillFirst:
-                    req = new Request(Command.Set, OpCode.KillFirst);
-                    if (!req.Send(stream))
-                        return;
-                    break;
-
-                case Requests.Reboot:
-                    req = new Request(Command.Set, OpCode.Reboot);
-                    if (!req.Send(stream))
-                        return;
-                    ConnectButton.Content = Enum.GetName(typeof(ConnectState), ConnectState.Connect);
-                    break;
-
-                case Requests.GetInfo:
-                    req = new Request(Command.Get, OpCode.Info);
-                    if (!req.Send(stream))
-                        return;
-                    break;
-
-                case Requests.GetStatus:
-                    req = new Request(Command.Get, OpCode.Status);
-                    if (!req.Send(stream))
-                        return;
-                    break;
-
-                case Requests.GetDiag:
-                    req = new Request(Command.Get, OpCode.Diag);
-                    if (!req.Send(stream))
-                        return;
-                    break;
-
-                case Requests.GetConfig:
-                    req = new Request(Command.Get, OpCode.Config);
-                    if (!req.Send(stream))
-                        return;
-                    break;
-
-                case Requests.SetConfig:
-                    req = new Request(Command.Set, OpCode.Config);
-                    {                    
+                    case Requests.KillFirst:
+                        req = new Request(Command.Set, OpCode.KillFirst);
                         if (!req.Send(stream))
                             return;
-                    }
-                    break;
+                        break;
 
-                case Requests.Filters:
-                    UpdateOutput("\nGetting port blocking rules...");                           
-                    req = new Request(Command.Set, OpCode.Filters, stream);
-                        if(!req.Send(stream))
+                    case Requests.Reboot:
+                        req = new Request(Command.Set, OpCode.Reboot);
+                        if (!req.Send(stream))
                             return;
-                    break;
+                        ConnectButton.Content = Enum.GetName(typeof(ConnectState), ConnectState.Connect);
+                        break;
 
-                case Requests.FilterInit:
-                    UpdateOutput("\nRe-initializing port blocking rules...");
-                    req = new Request(Command.Set, OpCode.InitFilters);
-                    if (!req.Send(stream))
-                        return;
-                    break;
+                    case Requests.GetInfo:
+                        req = new Request(Command.Get, OpCode.Info);
+                        if (!req.Send(stream))
+                            return;
+                        break;
+
+                    case Requests.GetStatus:
+                        req = new Request(Command.Get, OpCode.Status);
+                        if (!req.Send(stream))
+                            return;
+                        break;
+
+                    case Requests.GetDiag:
+                        req = new Request(Command.Get, OpCode.Diag);
+                        if (!req.Send(stream))
+                            return;
+                        break;
+
+                    case Requests.GetConfig:
+                        req = new Request(Command.Get, OpCode.Config);
+                        if (!req.Send(stream))
+                            return;
+                        break;
+
+                    case Requests.SetConfig:
+                        req = new Request(Command.Set, OpCode.Config);
+                        {                    
+                            if (!req.Send(stream))
+                                return;
+                        }
+                        break;
+
+                    case Requests.Filters:
+                        UpdateOutput("\nGetting port blocking rules...");                           
+                        req = new Request(Command.Set, OpCode.Filters, stream);
+                            if(!req.Send(stream))
+                                return;
+                        break;
+
+                    case Requests.FilterInit:
+                        UpdateOutput("\nRe-initializing port blocking rules...");
+                        req = new Request(Command.Set, OpCode.InitFilters);
+                        if (!req.Send(stream))
+                            return;
+                        break;
+                }
+
+                if (null != req)
+                {
+                    Response resp = new Response(stream);
+                    XmlDocument doc = resp.getDoc();
+                    UpdateOutput(string.Format("\nResult: {0}", resp.Result));
+                    if (null != doc)
+                        UpdateOutput(doc.OuterXml);
+                }
             }
-
-            if (null != req)
+            catch (Exception ex)
             {
-                Response resp = new Response(stream);
-                XmlDocument doc = resp.getDoc();
-                UpdateOutput(string.Format("\nResult: {0}", resp.Result));
-                if (null != doc)
-                    UpdateOutput(doc.OuterXml);
+                //a connection the router dropped, e.g. after a reboot, fails here
+                UpdateOutput(string.Format("\nError: {0}", ex.Message));
             }
         }
 

@@ -18,8 +18,9 @@ namespace RouterControl
     public partial class OutboundFilters : Window, INotifyPropertyChanged
     {
         /// <summary>
-        /// Holds every slot read from the router, including deleted ones with Used set to 0; Save
-        /// walks this list, so a deleted rule stays here and is sent with Used 0.
+        /// Holds the live rules read from the router and those added, including deleted ones with
+        /// Used set to 0; Save walks this list, so a deleted rule stays here and is sent with Used 0
+        /// unless a new rule takes its slot.
         /// </summary>
         private ObservableCollection<FilterData> m_FilterCollection = new ObservableCollection<FilterData>();
 
@@ -105,14 +106,14 @@ namespace RouterControl
                 get { return protocol; }
                 set { protocol = value; RaisePropertyChanged("Protocol"); }
             }
-            private Int16 portStart;
-            public Int16 PortStart
+            private UInt16 portStart;
+            public UInt16 PortStart
             {
                 get { return portStart; }
                 set { portStart = value; RaisePropertyChanged("PortStart"); }
             }
-            private Int16 portEnd;
-            public Int16 PortEnd
+            private UInt16 portEnd;
+            public UInt16 PortEnd
             {
                 get { return portEnd; }
                 set { portEnd = value; RaisePropertyChanged("PortEnd"); }
@@ -141,9 +142,9 @@ namespace RouterControl
         }
 
         /// <summary>
-        /// Runs off the UI thread, so it sets properties and the collection from that thread. Any
-        /// send, receive or parse failure just stops loading and leaves whatever rules were read so
-        /// far.
+        /// Runs off the UI thread, so it sets properties from that thread; rules are added on the UI
+        /// thread. Any send, receive or parse failure just stops loading and leaves whatever rules
+        /// were read so far.
         /// </summary>
         private void GetRules(object sender, DoWorkEventArgs e)
         {
@@ -216,12 +217,16 @@ namespace RouterControl
                             Used = used,
                             Enabled = Boolean.Parse(nodes[(i * FILTER_FIELDS) + 1].InnerText),
                             Protocol = Int16.Parse(nodes[(i * FILTER_FIELDS) + 2].InnerText),
-                            PortStart = Int16.Parse(nodes[(i * FILTER_FIELDS) + 3].InnerText),
-                            PortEnd = Int16.Parse(nodes[(i * FILTER_FIELDS) + 4].InnerText)
+                            PortStart = UInt16.Parse(nodes[(i * FILTER_FIELDS) + 3].InnerText),
+                            PortEnd = UInt16.Parse(nodes[(i * FILTER_FIELDS) + 4].InnerText)
                         };
-                        m_FilterCollection.Add(newFilter);
-                        // Raised per rule so the view shows rows as they arrive.
-                        RaisePropertyChanged("FilterCollection");
+                        // Added and raised on the UI thread, which reads the collection, so the view
+                        // shows rows as they arrive.
+                        Dispatcher.Invoke(new Action(() =>
+                        {
+                            m_FilterCollection.Add(newFilter);
+                            RaisePropertyChanged("FilterCollection");
+                        }));
                     }
                 }
             }
@@ -315,12 +320,12 @@ namespace RouterControl
 
         private void AddButton_Click(object sender, RoutedEventArgs e)
         {
-            Int16 startPort = -1;
-            Int16 endPort = -1;
-            // Int16 caps ports at 32767; negative or non-numeric text is rejected before anything
-            // changes.
-            if (!Int16.TryParse(StartPort.Text, out startPort) || startPort < 0 ||
-                !Int16.TryParse(EndPort.Text, out endPort) || endPort < 0)
+            UInt16 startPort = 0;
+            UInt16 endPort = 0;
+            // UInt16 holds ports 0 to 65535; negative or non-numeric text is rejected before
+            // anything changes.
+            if (!UInt16.TryParse(StartPort.Text, out startPort) ||
+                !UInt16.TryParse(EndPort.Text, out endPort))
             {
                 System.Windows.MessageBox.Show("Invalid Entry");
                 return;
@@ -332,8 +337,8 @@ namespace RouterControl
                 FilterData myFilter = m_EditFilter;
                 myFilter.Enabled = EnabledCB.IsChecked.Value;
                 myFilter.Protocol = Int16.Parse((Protocol.SelectedItem as ComboBoxItem).Tag.ToString());
-                myFilter.PortStart = Int16.Parse(StartPort.Text);
-                myFilter.PortEnd = Int16.Parse(EndPort.Text);
+                myFilter.PortStart = UInt16.Parse(StartPort.Text);
+                myFilter.PortEnd = UInt16.Parse(EndPort.Text);
                 // Clearing resets the button to "Add", so Changed is set last, after the fields
                 // are copied.
                 ClearButton_Click(sender, e);
@@ -341,16 +346,18 @@ namespace RouterControl
             }
             else
             {
-                // Each new rule takes the slot one below the first entry's Index (the highest slot,
-                // filterCount - 1, when there is none), and is inserted at the front, so the next
-                // add goes lower again. With a first Index of 3, new rules get 2, 1, then 0; after
-                // that the table is reported full.
-                Int16 newInx = (Int16)((0 == m_FilterCollection.Count ? m_FilterCount : m_FilterCollection[0].Index) - 1);
+                // Each new rule takes the highest slot below filterCount that holds no live rule,
+                // and is inserted at the front; a deleted rule in that slot is dropped, as the new
+                // rule overwrites it. When every slot is live the table is reported full.
+                Int16 newInx = (Int16)(m_FilterCount - 1);
+                while (newInx >= 0 && m_FilterCollection.Any(f => f.Index == newInx && 1 == f.Used))
+                    newInx--;
                 if (newInx < 0)
                 {
                     System.Windows.MessageBox.Show("Table is full");
                     return;
                 }
+                m_FilterCollection.Remove(m_FilterCollection.FirstOrDefault(f => f.Index == newInx));
 
                 FilterData q = new FilterData()
                 {

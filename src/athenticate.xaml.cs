@@ -51,7 +51,7 @@ namespace RouterControl
 
             StringBuilder sb = new StringBuilder(salt);
             sb.Append(password);
-            sb.Append('\x01', 64 - sb.Length);
+            sb.Append('\x01', System.Math.Max(0, 64 - sb.Length));
            
             MD5 md5 = MD5.Create();
             hash = md5.ComputeHash(Encoding.ASCII.GetBytes(sb.ToString()));
