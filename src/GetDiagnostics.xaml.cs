@@ -12,7 +12,7 @@ namespace RouterControl
         public GetDiagnostics()
         {
             InitializeComponent();
-            Owner = (MainWindow)Application.Current.MainWindow;
+            Owner = Application.Current.MainWindow;
         }
 
         public string ResponseText

@@ -127,7 +127,7 @@ namespace RouterControl
         public OutboundFilters(NetworkStream stream)
         {
             InitializeComponent();
-            this.Owner = (MainWindow)System.Windows.Application.Current.MainWindow;
+            this.Owner = System.Windows.Application.Current.MainWindow;
 
             m_Stream = stream;
             CloseButton.Focus();

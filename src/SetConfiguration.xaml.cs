@@ -11,7 +11,7 @@ namespace RouterControl
         public SetConfiguration()
         {
             InitializeComponent();
-            Owner = (MainWindow)Application.Current.MainWindow;
+            Owner = Application.Current.MainWindow;
         }
 
         public string ResponseText

@@ -3,7 +3,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
-using System.Text;
 using System.Security.Cryptography;
 using System.Net.Sockets;
 using System.Windows.Threading;
@@ -42,19 +41,17 @@ namespace RouterControl
 
             LoginButton.Focus();            
             PasswordTextBox.Text = m_password;
-            Owner = (MainWindow)Application.Current.MainWindow;
+            Owner = Application.Current.MainWindow;
         }
 
         private string CreateHash(string salt, string password)
         {
-            byte[] hash = new byte[17];
-
             StringBuilder sb = new StringBuilder(salt);
             sb.Append(password);
             sb.Append('\x01', System.Math.Max(0, 64 - sb.Length));
            
             MD5 md5 = MD5.Create();
-            hash = md5.ComputeHash(Encoding.ASCII.GetBytes(sb.ToString()));
+            byte[] hash = md5.ComputeHash(Encoding.ASCII.GetBytes(sb.ToString()));
             sb = new StringBuilder();
             for (int i = 0; i < hash.Length; i++)
             {
