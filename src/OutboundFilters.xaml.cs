@@ -148,7 +148,6 @@ namespace RouterControl
         /// </summary>
         private void GetRules(object sender, DoWorkEventArgs e)
         {
-            BackgroundWorker worker = sender as BackgroundWorker;
             //First get the size of the table
             Request req = new Request(Command.Get,OpCode.Config,"filterCount","filtersEnabled","filtersAction");
             if (!req.Send(m_Stream))
@@ -169,17 +168,16 @@ namespace RouterControl
                 var nodes = resDoc.GetElementsByTagName("Var");
                 // Reply nodes come in the order requested: filterCount, filtersEnabled,
                 // filtersAction.
-                Int16 variableCount = Int16.Parse(nodes[0].InnerText);
-                m_FilterCount = variableCount;
+                m_FilterCount = Int16.Parse(nodes[0].InnerText);
 
                 GlobalEnabled = Boolean.Parse(nodes[1].InnerText);
                 GlobalAction = Int16.Parse(nodes[2].InnerText);
 
                 // Asks for all slots at once; with a count of 3 this is 15 names,
                 // filterRule[0].used through filterRule[2].dest_port_end.
-                String[] variables = new String[variableCount * FILTER_FIELDS];
+                String[] variables = new String[m_FilterCount * FILTER_FIELDS];
                 Int16 i = 0;
-                for (; i < variableCount; i++)
+                for (; i < m_FilterCount; i++)
                 {
                     variables[(i * FILTER_FIELDS) + 0] = String.Format("filterRule[{0}].used", i);
                     variables[(i * FILTER_FIELDS) + 1] = String.Format("filterRule[{0}].enabled", i);
@@ -203,7 +201,7 @@ namespace RouterControl
 
                 nodes = resDoc.GetElementsByTagName("Var");
 
-                for (i = 0; i < variableCount; i++)
+                for (i = 0; i < m_FilterCount; i++)
                 {
                     Int16 used = Int16.Parse(nodes[(i * FILTER_FIELDS) + 0].InnerText);
 
