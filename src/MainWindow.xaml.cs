@@ -58,7 +58,6 @@ namespace RouterControl
                     throw new Exception("Failed to Connect");
                 }
 
-                NetworkStream stream = m_client.GetStream();
                 ConnectButton.Content = Enum.GetName(typeof(ConnectState), ConnectState.Disconnect);
                 UpdateOutput("Connected\n");
                 RequestSelect.IsEnabled = true;
@@ -92,8 +91,8 @@ namespace RouterControl
             XmlNodeList nl = xmlDoc.GetElementsByTagName("Interface");
             foreach (XmlElement el in nl)
             {
-                XmlAttribute typ = el.GetAttributeNode("Name");
-                if (name == typ.Value)
+                XmlAttribute nameAttribute = el.GetAttributeNode("Name");
+                if (name == nameAttribute.Value)
                     return el;
             }
 
